@@ -39,6 +39,10 @@ internal class Module
 	public static int Slot24;
 	public static int Slot25;
 	public static int Slot26;
+	static Module()
+	{
+		Load(71);
+	}
 	public static string Execute(string unused, int offset, int length)
 	{
 		StackTrace stackTrace = new StackTrace();
