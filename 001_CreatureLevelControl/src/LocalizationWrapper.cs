@@ -11,11 +11,11 @@ public class LocalizationWrapper
 	/// With the default English, lookups return the input unchanged; the dictionaries are filled
 	/// only by deserializing a language file.
 	/// </summary>
-	private string language = "English";
+	public string language = "English";
 	
-	private Dictionary<string, string> creatureGender = null!;
-	private Dictionary<string, Dictionary<string, string>> genderedTranslations = null!;
-	private Dictionary<string, string> translations = null!;
+	public Dictionary<string, string> creatureGender = null!;
+	public Dictionary<string, Dictionary<string, string>> genderedTranslations = null!;
+	public Dictionary<string, string> translations = null!;
 
 	public static void LoadLanguage(string language)
 	{

@@ -157,7 +157,7 @@ public class AdminTool : BaseUnityPlugin
 					itemPkg.Write(effects);
 					itemPkg.Write(effectValues);
 				}
-				ZRoutedRpc.instance.InvokeRoutedRPC(targetPeerID, "RequestGetItemsInspectTargetPlayerReply", itemPkg);
+				ZRoutedRpc.instance.InvokeRoutedRPC(targetPeerID, "ReceivedItemListKGMODInspect", itemPkg);
 				
 				
 			}
@@ -192,7 +192,7 @@ public class AdminTool : BaseUnityPlugin
 				
 				if (extendedData!="" && itemdata.Extended().GetComponent<EpicLoot.MagicItemComponent>()==null) {
 					
-				    string[] magicItemdata = extendedData.Split('@');
+				    string[] magicItemdata = extendedData.Split('$');
 					EpicLoot.MagicItemComponent magicItemComponent = itemdata.Extended().AddComponent<EpicLoot.MagicItemComponent>();
 					magicItemComponent.MagicItem = new EpicLoot.MagicItem();
 					magicItemComponent.MagicItem.AugmentedEffectIndex = Int32.Parse(magicItemdata[0]);
