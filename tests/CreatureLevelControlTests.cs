@@ -108,6 +108,10 @@ public class CreatureSectorTests
 		Assert.Equal(2, Spawn(world).GetLevel());
 		Assert.Null(CreatureSector.currentSector(Spawn(world, 128).GetComponent<ZNetView>()));
 		Assert.Equal(1, Spawn(world, 192).GetLevel());
+
+		CreatureSector.resetSectorKills(creature.GetComponent<ZNetView>());
+		Frame.Step();
+		Assert.Equal(1, Spawn(world).GetLevel());
 	}
 
 	[Fact]
