@@ -192,7 +192,7 @@ namespace UnityEngine
 			routines = routines.Except(due).ToList();
 			due.ForEach(r => Resume(r.owner, r.routine));
 			while (mainThread.TryDequeue(out Action action)) action();
-			while (destroys.TryDequeue(out Object obj)) obj?.DestroyNow();
+			DestroyPending();
 		}
 
 		/// <summary>The host quits: every object is destroyed and pending calls are dropped, as when the game closes.</summary>
@@ -201,7 +201,12 @@ namespace UnityEngine
 			GameObject.all.ForEach(Object.Destroy);
 			routines.Clear();
 			mainThread.Clear();
-			Step(0);
+			DestroyPending();
+		}
+
+		private static void DestroyPending()
+		{
+			while (destroys.TryDequeue(out Object obj)) obj?.DestroyNow();
 		}
 
 		internal static void Resume(MonoBehaviour owner, IEnumerator routine)

@@ -23,7 +23,6 @@ static class Host
 			File.WriteAllText(Path.Combine(root, "config", $"CreatureConfig{i}.yml"), configs[i]);
 		}
 
-		UnityEngine.Frame.Reset();
 		Plugin.configFile = null;
 		Plugin.PrefabConfig = new Dictionary<string, CreatureConfig>();
 		typeof(CreatureConfigLoader).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
