@@ -51,7 +51,8 @@ public class World
 
 	/// <summary>
 	/// Builds the world in a BepInEx root folder, loads both plugins as BepInEx does and starts the game in
-	/// its order; a dedicated server shows no menu and has no local player.
+	/// its order; a dedicated server shows no menu and has no local player. The server's admin list holds
+	/// the local player.
 	/// </summary>
 	public static World Start(string root, string language = "English", bool dedicated = false)
 	{
@@ -82,7 +83,8 @@ public class World
 
 		World world = new World { local = SpawnPlayer("Ingrid", Vector3.zero), other = SpawnPlayer("Bjorn", new Vector3(30, 0, 0)) };
 		Player.m_localPlayer = dedicated ? null! : world.local;
-		zNet.m_peers.AddRange(new[] { new ZNetPeer { m_uid = 1, m_server = true }, new ZNetPeer { m_uid = 2, m_player = world.local }, new ZNetPeer { m_uid = 3, m_player = world.other } });
+		zNet.m_peers.AddRange(new[] { new ZNetPeer { m_uid = 1, m_server = true }, new ZNetPeer { m_uid = 2, m_player = world.local, m_socket = new ZSocket { m_hostName = "host-ingrid" } }, new ZNetPeer { m_uid = 3, m_player = world.other, m_socket = new ZSocket { m_hostName = "host-bjorn" } } });
+		zNet.m_adminList.Add("host-ingrid");
 		world.other.GetInventory().AddItem(ItemOf("Wood"), 20, 0, 0);
 		ItemDrop.ItemData sword = ItemOf("SwordIron");
 		(sword.m_durability, sword.m_quality) = (150, 2);

@@ -46,8 +46,21 @@ public class ZoneSystem : MonoBehaviour
 	public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 }
 
+public interface ISocket
+{
+	string GetHostName();
+}
+
+/// <summary>A peer's connection: here only the host name that the admin list holds.</summary>
+public class ZSocket : ISocket
+{
+	public string m_hostName = "";
+	public string GetHostName() => m_hostName;
+}
+
 public class ZNetPeer
 {
+	public ISocket m_socket = new ZSocket();
 	public long m_uid;
 	public Player m_player;
 	public bool m_server;
@@ -61,6 +74,7 @@ public class ZNet : MonoBehaviour
 	/// <summary>The peer this process acts as: the host sets it, ZRoutedRpc switches it while a handler runs.</summary>
 	public static long m_currentPeer;
 	public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+	public List<string> m_adminList = new List<string>();
 
 	public void Awake()
 	{
@@ -70,6 +84,7 @@ public class ZNet : MonoBehaviour
 
 	public bool IsServer() => m_isServer;
 	public bool IsDedicated() => m_isDedicated;
+	public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 	public double GetTimeSeconds() => Time.timeAsDouble;
 	public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 	public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.m_player && p.m_player.GetPlayerName() == name);

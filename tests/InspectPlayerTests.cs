@@ -21,7 +21,7 @@ public class InspectPlayerTests
 	}
 
 	[Fact]
-	public void TheChestHoldsTheTargetsItemsWithTheirMagicData()
+	public void TheChestHoldsTheTargetsItemsWithTheirMagicDataForAnAdminOnly()
 	{
 		World world = Host.Start();
 		Container chest = Inspect(world);
@@ -32,6 +32,11 @@ public class InspectPlayerTests
 		Assert.Equal(("Stormcaller", ItemRarity.Epic, "Sword", 0), (magic.DisplayName, magic.Rarity, magic.TypeNameOverride, magic.AugmentedEffectIndex));
 		Assert.Equal(("ModifyDamage", 12f), (magic.Effects[0].EffectType, magic.Effects[0].EffectValue));
 		Assert.False(chest.m_inventory.GetAllItems()[0].IsExtended());
+
+		ZNet.instance.m_adminList.Clear();
+		chest = Inspect(world);
+		Close();
+		Assert.Empty(chest.m_inventory.GetAllItems());
 	}
 
 	[Fact]

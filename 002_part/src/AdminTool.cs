@@ -97,11 +97,15 @@ public class AdminTool : BaseUnityPlugin
 			string targetPlayerName = pkg.ReadString();
 			string requestType = pkg.ReadString();
 			if (requestType != "RequestGetItemsKGMODInspect") return;
+			ZNetPeer senderPeer = ZNet.instance.GetPeer(sender);//null: the host itself
+			if (senderPeer != null && !ZNet.instance.IsAdmin(senderPeer.m_socket.GetHostName())) return;
+			ZNetPeer targetPeer = ZNet.instance.GetPeerByPlayerName(targetPlayerName);
+			if (targetPeer == null) return;
 			ZPackage sendPkg = new ZPackage();
 			
 			sendPkg.Write(targetPlayerName);
 			sendPkg.Write(sender);
-			ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.GetPeerByPlayerName(targetPlayerName).m_uid, requestType, sendPkg);
+			ZRoutedRpc.instance.InvokeRoutedRPC(targetPeer.m_uid, requestType, sendPkg);
 		}
 		
 		
