@@ -46,13 +46,8 @@ public class ZoneSystem : MonoBehaviour
 	public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 }
 
-public interface ISocket
-{
-	string GetHostName();
-}
-
 /// <summary>A peer's connection: here only the host name that the admin list holds.</summary>
-public class ZSocket : ISocket
+public class ZSocket
 {
 	public string m_hostName = "";
 	public string GetHostName() => m_hostName;
@@ -60,7 +55,7 @@ public class ZSocket : ISocket
 
 public class ZNetPeer
 {
-	public ISocket m_socket = new ZSocket();
+	public ZSocket m_socket = new ZSocket();
 	public long m_uid;
 	public Player m_player;
 	public bool m_server;
