@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Reflection.Emit;
 using System.Reflection;
 using ExtendedItemDataFramework;
 using System.Collections;
-using System.Linq;
 using HarmonyLib;
 using BepInEx;
 using UnityEngine;
@@ -116,10 +113,10 @@ public class AdminTool : BaseUnityPlugin
 		
 		if(ZNet.m_isServer==false && pkg!=null && pkg.Size()>0){
 			Player player = Player.m_localPlayer;
-			string tempName = pkg.ReadString();
-			long targetPeerID = pkg.ReadLong();
+			string requestedName = pkg.ReadString();
+			long requesterPeerID = pkg.ReadLong();
 			string playerName = player.GetPlayerName();
-			if (tempName == playerName) {
+			if (requestedName == playerName) {
 				ZPackage itemPkg = new ZPackage();
 				
 				Inventory inventory = player.GetInventory();
@@ -161,7 +158,7 @@ public class AdminTool : BaseUnityPlugin
 					itemPkg.Write(effects);
 					itemPkg.Write(effectValues);
 				}
-				ZRoutedRpc.instance.InvokeRoutedRPC(targetPeerID, "ReceivedItemListKGMODInspect", itemPkg);
+				ZRoutedRpc.instance.InvokeRoutedRPC(requesterPeerID, "ReceivedItemListKGMODInspect", itemPkg);
 				
 				
 			}
@@ -173,36 +170,35 @@ public class AdminTool : BaseUnityPlugin
 		
 		
 		if(pkg!=null && pkg.Size()>0){
-			ZNetPeer peer = ZNet.instance.GetPeer(sender);
 			int ItemAmount = pkg.ReadInt();
 			
 			for(int i=0;i<ItemAmount;i++){
 				
-				string getstring = pkg.ReadString();
-				getstring = getstring.Replace("$","@");
-				string[] itemData = getstring.Split('@');
+				string itemText = pkg.ReadString();
+				itemText = itemText.Replace("$","@");
+				string[] itemFields = itemText.Split('@');
 				
-				GameObject obj = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(itemData[0]), Vector3.zero, Quaternion.identity);
-				ItemDrop.ItemData itemdata = obj.GetComponent<ItemDrop>().m_itemData;
-				itemdata.m_stack = Int32.Parse(itemData[1]);
-				itemdata.m_gridPos = new Vector2i(Int32.Parse(itemData[2]), Int32.Parse(itemData[3]));
-				int itemDurability = Int32.Parse(itemData[4]);
-				itemdata.m_quality = Int32.Parse(itemData[5]);
-				itemdata.m_durability = (itemDurability>itemdata.GetMaxDurability()?itemdata.GetMaxDurability():itemDurability);
+				GameObject obj = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(itemFields[0]), Vector3.zero, Quaternion.identity);
+				ItemDrop.ItemData itemData = obj.GetComponent<ItemDrop>().m_itemData;
+				itemData.m_stack = Int32.Parse(itemFields[1]);
+				itemData.m_gridPos = new Vector2i(Int32.Parse(itemFields[2]), Int32.Parse(itemFields[3]));
+				int itemDurability = Int32.Parse(itemFields[4]);
+				itemData.m_quality = Int32.Parse(itemFields[5]);
+				itemData.m_durability = (itemDurability>itemData.GetMaxDurability()?itemData.GetMaxDurability():itemDurability);
 				
 				string extendedData = pkg.ReadString();
 				string effect = pkg.ReadString();
 				string effectValues = pkg.ReadString();
 				
-				if (extendedData!="" && itemdata.Extended().GetComponent<EpicLoot.MagicItemComponent>()==null) {
+				if (extendedData!="" && itemData.Extended().GetComponent<EpicLoot.MagicItemComponent>()==null) {
 					
-				    string[] magicItemdata = extendedData.Split('$');
-					EpicLoot.MagicItemComponent magicItemComponent = itemdata.Extended().AddComponent<EpicLoot.MagicItemComponent>();
+				    string[] magicItemFields = extendedData.Split('$');
+					EpicLoot.MagicItemComponent magicItemComponent = itemData.Extended().AddComponent<EpicLoot.MagicItemComponent>();
 					magicItemComponent.MagicItem = new EpicLoot.MagicItem();
-					magicItemComponent.MagicItem.AugmentedEffectIndex = Int32.Parse(magicItemdata[0]);
-					magicItemComponent.MagicItem.DisplayName = magicItemdata[1];
+					magicItemComponent.MagicItem.AugmentedEffectIndex = Int32.Parse(magicItemFields[0]);
+					magicItemComponent.MagicItem.DisplayName = magicItemFields[1];
 					EpicLoot.ItemRarity itemRarity = EpicLoot.ItemRarity.Magic;
-					int rarityInt = Int32.Parse(magicItemdata[2]);
+					int rarityInt = Int32.Parse(magicItemFields[2]);
 					switch(rarityInt){
 						case 0: itemRarity = EpicLoot.ItemRarity.Magic;break;
 						case 1: itemRarity = EpicLoot.ItemRarity.Rare;break;
@@ -211,13 +207,13 @@ public class AdminTool : BaseUnityPlugin
 						
 					}
 					magicItemComponent.MagicItem.Rarity = itemRarity;
-					magicItemComponent.MagicItem.TypeNameOverride = magicItemdata[3];
+					magicItemComponent.MagicItem.TypeNameOverride = magicItemFields[3];
 					string[] effects = effect.Split('@');
 					string[] effectValue = effectValues.Split('@');
 					int valueCount = 0;
-					foreach(string getEffect in effects){
+					foreach(string effectType in effects){
 						EpicLoot.MagicItemEffect magicItemEffect = new EpicLoot.MagicItemEffect();
-						magicItemEffect.EffectType = getEffect;
+						magicItemEffect.EffectType = effectType;
 						magicItemEffect.EffectValue = Int32.Parse(effectValue[valueCount]);
 						valueCount+=1;
 						magicItemComponent.MagicItem.Effects.Add(magicItemEffect);
@@ -226,7 +222,7 @@ public class AdminTool : BaseUnityPlugin
 					magicItemComponent.Save();
 					
 				}
-				ItemList.Add(itemdata);
+				ItemList.Add(itemData);
 				
 				ZNetScene.instance.Destroy(obj);
 			}
@@ -276,19 +272,18 @@ public class AdminTool : BaseUnityPlugin
 	{
 		public bool Interact(Humanoid user, bool hold)
 		{
-			bool flag = false;
 			if (isSpectating || hold)
 			{
-				flag = false;
+				return false;
 			}
 			else
 			{
-				Player component = GetComponent<Player>();
+				Player targetPlayer = GetComponent<Player>();
 				((ZSyncAnimation)typeof(Player).GetField("m_zanim", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Player.m_localPlayer)).SetTrigger("interact");
 				
 				ItemList.Clear();
 				
-				Vector3 position = component.transform.position;
+				Vector3 position = targetPlayer.transform.position;
 				position.y = ZoneSystem.instance.GetGroundHeight(position) - 50;
 				InventoryGui.instance.m_autoCloseDistance = 300f;
 				GameObject prefab = ZNetScene.instance.GetPrefab("piece_chest");
@@ -300,7 +295,7 @@ public class AdminTool : BaseUnityPlugin
 				newObj.GetComponent<ZNetView>().SetPersistent(false);
 				Container itemContainer = newObj.GetComponent<Container>();
 				itemContainer.m_inventory = new Inventory("", itemContainer.m_inventory.m_bkg, 8, 4);
-				itemContainer.m_inventory.m_name = " <color=green>"+component.GetPlayerName()+"'s</color> Inventory ";
+				itemContainer.m_inventory.m_name = " <color=green>"+targetPlayer.GetPlayerName()+"'s</color> Inventory ";
 				InventoryGui.instance.Show(itemContainer);
 				isSpectating = true;
 				isUpdated = false;
@@ -309,12 +304,12 @@ public class AdminTool : BaseUnityPlugin
 				
 				ZPackage sendPkg = new ZPackage();
 				
-				sendPkg.Write(component.GetPlayerName());//RequestGetItems
+				sendPkg.Write(targetPlayer.GetPlayerName());//RequestGetItems
 				sendPkg.Write("RequestGetItemsKGMODInspect");
 				ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(),"ServerSendRequestKGMODInspect",sendPkg);
 				
 			}
-			return flag;
+			return false;
 		}
 
 		
