@@ -1,9 +1,7 @@
-using System.IO;
 using BepInEx;
 using HarmonyLib;
 using YamlDotNet.Core;
 using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
 
 namespace CreatureLevelControl;
 
@@ -248,7 +246,7 @@ public class CreatureConfigLoader
 
 
 	[HarmonyPatch(typeof(ZNet), nameof(ZNet.Awake))]
-	private static class RegisterRPCPatch
+	private static class DedicatedServerConfigLoading
 	{
 		private static void Postfix(ZNet __instance)
 		{

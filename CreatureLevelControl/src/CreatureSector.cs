@@ -38,7 +38,7 @@ public class CreatureSector: MonoBehaviour
 	/// Comma list of kill thresholds; unparsable entries turn into 0 and are dropped along with
 	/// literal zeros.
 	/// </summary>
-	private static IEnumerable<float> SectorLevels => CreatureLevelControl.creatureSectorLevelUp.Value.Split(',').Select(s => float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float val) ? val : 0).Where(level => level != 0);
+	private static IEnumerable<float> SectorLevels => CreatureLevelControl.creatureSectorLevelUp.Value.Split(',').Select(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float val) ? val : 0).Where(level => level != 0);
 
 	private struct Pin
 	{

@@ -104,17 +104,17 @@ public class OriginalCharacterData: MonoBehaviour
 
 					if (creatureName != "")
 					{
-						foreach (Player pl in Player.GetAllPlayers())
+						foreach (Player player in Player.GetAllPlayers())
 						{
-							pl.Message(MessageHud.MessageType.Center, announcementText);
+							player.Message(MessageHud.MessageType.Center, announcementText);
 						}
 
 						GameObject prefab = ZNetScene.instance.GetPrefab(creatureName);
 						for (int i = 0; i < minionCount; ++i)
 						{
-							Quaternion random = Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0);
+							Quaternion randomRotation = Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0);
 							Vector3 randomPosition = UnityEngine.Random.insideUnitSphere * 5;
-							GameObject gameObj = UnityEngine.GameObject.Instantiate(prefab, character.transform.localPosition + randomPosition, random);
+							GameObject minion = GameObject.Instantiate(prefab, character.transform.localPosition + randomPosition, randomRotation);
 							Vector3 forceDir = UnityEngine.Random.insideUnitSphere;
 							// Only the upward half is kept so the spawned minion is pushed up, not
 							// into the ground.
@@ -123,8 +123,8 @@ public class OriginalCharacterData: MonoBehaviour
 								forceDir.y = -forceDir.y;
 							}
 
-							gameObj.GetComponent<Rigidbody>().AddForce(forceDir * 5, ForceMode.VelocityChange);
-							gameObj.GetComponent<Character>().SetLevel(character.GetLevel());
+							minion.GetComponent<Rigidbody>().AddForce(forceDir * 5, ForceMode.VelocityChange);
+							minion.GetComponent<Character>().SetLevel(character.GetLevel());
 						}
 					}
 				}
